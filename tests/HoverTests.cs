@@ -26,6 +26,15 @@ public class HoverTests
     }
 
     [Fact]
+    public void HoverTurnedOnBelowItsTargetEasesTheThrottleUp()
+    {
+        Game game = Flight.Start();
+        game.Do("key PageUp 40");
+        game.Do("event ToggleAutopilot");
+        Assert.InRange(game.vessel.ctrlState.mainThrottle, 0f, 0.1f);
+    }
+
+    [Fact]
     public void TargetStaysWithin0And250()
     {
         Game game = Flight.Start();

@@ -61,7 +61,7 @@ namespace Omicron
         private class PID
         {
             public double Kp, Ki, Kd;
-            private double integral, lastError;
+            private double integral, lastError = double.NaN;
 
             public PID(double kp, double ki, double kd) 
             { 
@@ -73,7 +73,7 @@ namespace Omicron
             public double Compute(double error, double dt)
             {
                 integral += error * dt; 
-                double derivative = (error - lastError) / dt; 
+                double derivative = double.IsNaN(lastError) ? 0 : (error - lastError) / dt; 
                 lastError = error;
                 return (Kp * error) + (Ki * integral) + (Kd * derivative);
             }
@@ -81,7 +81,7 @@ namespace Omicron
             public void Reset()
             {
                 integral = 0;
-                lastError = 0;
+                lastError = double.NaN;
             }
         }
 
